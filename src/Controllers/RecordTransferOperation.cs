@@ -1,0 +1,11 @@
+namespace Daq.Library.Controllers
+{
+    public enum RecordTransferOperation
+    {
+        ListFiles,
+        DownloadSingleRecord,
+        DownloadMultipleRecords,
+        DownloadSingleFile,
+        DeleteFile
+    }
+}
