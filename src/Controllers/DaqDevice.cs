@@ -175,8 +175,10 @@ public class DaqDevice
     {
         get
         {
-            // Reads the list without taking its lock.
-            return _recordList.Any(r => r.State == RecordState.ReceivingData);
+            lock (_recordList)
+            {
+                return _recordList.Any(r => r.State == RecordState.ReceivingData);
+            }
         }
     }
 
@@ -376,9 +378,11 @@ public class DaqDevice
             _retransmitQueue.Clear();
         }
 
-        // Cleared without taking the lock the event handler uses.
-        _pendingRetransmitRecords.Clear();
-        _retransmitTimeoutTicks = -1;
+        lock (_pendingRetransmitRecords)
+        {
+            _pendingRetransmitRecords.Clear();
+            _retransmitTimeoutTicks = -1;
+        }
     }
 
     public void ResetRetransmitTimeout()

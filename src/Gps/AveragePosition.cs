@@ -108,14 +108,17 @@ namespace Daq.Library.Gps
         }
 
         /// <summary>
-        /// Deviations are measured from the wrap-aware mean, but the samples themselves are not
-        /// shifted, so points across the antimeridian still give a large spread.
+        /// Samples that straddle the antimeridian are shifted as in GetLongitude before the spread
+        /// is measured, so 179 and -179 give 1 rather than about 254.
         /// </summary>
         public double GetLongitudeStdDev()
         {
             if (_longitudes.Count < 2) return 0.0;
-            var avg = GetLongitude();
-            return Math.Sqrt(_longitudes.Select(lon => Math.Pow(lon - avg, 2)).Average());
+            var samples = _longitudes.Max() - _longitudes.Min() > 180.0
+                ? _longitudes.Select(lon => lon < 0 ? lon + 360 : lon).ToList()
+                : _longitudes;
+            var avg = samples.Average();
+            return Math.Sqrt(samples.Select(lon => Math.Pow(lon - avg, 2)).Average());
         }
 
         /// <summary>

@@ -109,9 +109,8 @@ namespace Daq.Library.Services
         public int GetChannelOrder(uint deviceNumber, int channelNumber)
         {
             var deviceConfig = GetDeviceConfig(deviceNumber);
-            // The default order is 1-based while channel numbers are 0-based. For example, channel
-            // 0 reads as order 1 and channel 5 as order 6.
-            return deviceConfig.ChannelOrder.TryGetValue(channelNumber, out var order) ? order : channelNumber + 1;
+            // The default order is the 1-based channel number itself: channel 5 reads as order 5.
+            return deviceConfig.ChannelOrder.TryGetValue(channelNumber, out var order) ? order : channelNumber;
         }
 
         public void SetStation(uint deviceNumber, int channelNumber, int station)
@@ -142,8 +141,8 @@ namespace Daq.Library.Services
         {
             var deviceConfig = GetDeviceConfig(deviceNumber);
             deviceConfig.ChannelCount = channelCount;
-            // Fills in only the channels below the new count that have no entry yet. Values
-            // already set are kept. Lowering the count removes nothing, so entries at or above it
+            // Fills in only the channels 1 to the new count that have no entry yet. Values
+            // already set are kept. Lowering the count removes nothing, so entries above it
             // stay and still count in GetEnabledChannelCount.
             InitializeChannelDefaults(deviceConfig);
         }
@@ -258,7 +257,7 @@ namespace Daq.Library.Services
                 default: defaultGain = 1; break;
             }
 
-            for (int ch = 0; ch < deviceConfig.ChannelCount; ch++)
+            for (int ch = 1; ch <= deviceConfig.ChannelCount; ch++)
             {
                 if (!deviceConfig.ChannelEnabled.ContainsKey(ch))
                 {
