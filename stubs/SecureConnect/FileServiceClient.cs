@@ -22,7 +22,7 @@ namespace SecureConnect.Client
 
     public sealed class FileServiceClient : IFileServiceClient
     {
-        public const string RootVariable = "SECURECONNECT_FILE_ROOT";
+        private const string RootVariable = "SECURECONNECT_FILE_ROOT";
 
         private readonly string _root;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Daq.Library.Models;
 using Daq.Library.Services;
-using SecureConnect.Client;
 using SecureConnect.Configuration;
 using Xunit;
 
@@ -49,7 +48,7 @@ public class ServiceTests
     public async Task SecureConnectClientListsDownloadsAndDeletesUnderItsBasePath()
     {
         var root = Directory.CreateTempSubdirectory().FullName;
-        Environment.SetEnvironmentVariable(FileServiceClient.RootVariable, root);
+        Environment.SetEnvironmentVariable("SECURECONNECT_FILE_ROOT", root);
         try
         {
             Directory.CreateDirectory(Path.Combine(root, "records", "Prediction"));
@@ -73,7 +72,7 @@ public class ServiceTests
         }
         finally
         {
-            Environment.SetEnvironmentVariable(FileServiceClient.RootVariable, null);
+            Environment.SetEnvironmentVariable("SECURECONNECT_FILE_ROOT", null);
             Directory.Delete(root, true);
         }
     }
