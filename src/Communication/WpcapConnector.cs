@@ -64,8 +64,9 @@ namespace Daq.Library.Communication
                     // The handler is attached before StartCapture so no packet arriving right
                     // after capture begins is missed.
                     device.OnPacketArrival += device_OnPacketArrival;
-                    // The second argument is the read timeout in milliseconds.
-                    device.Open(DeviceModes.DataTransferUdp, 10);
+                    // The second argument is the read timeout in milliseconds. DeviceModes.None, because
+                    // libpcap refuses the remote-capture modes.
+                    device.Open(DeviceModes.None, 10);
                     // The filter is set after Open, since a device must be open before a filter
                     // can be applied.
                     device.Filter = $"udp dst port {UDPReceivePort}";

@@ -1,0 +1,159 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Daq.Library.Communication;
+using Daq.Library.Network;
+using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
+
+namespace Daq.Library.Tests;
+
+// Runs its tests in the order they are written: UDP 21235 must still be free for UdpConnector
+// before StartUdpAsync may leave a broker holding it.
+[TestCaseOrderer("Daq.Library.Tests.DeclarationOrderer", "Daq.Library.Tests")]
+public class UdpTransportTests
+{
+    private static readonly byte[] Status = { 0xC9, 0x05, 0x01 };
+
+    private static DaqPacket? WaitForPacket(BaseConnector connector)
+    {
+        for (var i = 0; i < 300 && connector.DataAvailable() == 0; i++)
+        {
+            Thread.Sleep(10);
+        }
+
+        return connector.Receive();
+    }
+
+    private static void SendFromLoopback(byte[] data, int port)
+    {
+        using var sender = new UdpClient();
+        sender.Send(data, data.Length, new IPEndPoint(IPAddress.Loopback, port));
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    [Fact]
+    public async Task UdpConnectorReceivesAndReportsATakenPort()
+    {
+        var connector = new UdpConnector();
+        var second = new UdpConnector();
+        try
+        {
+            Assert.True(connector.Open());
+            SendFromLoopback(Status, BrokerProtocol.UdpListenPort);
+
+            var packet = WaitForPacket(connector);
+            Assert.NotNull(packet);
+            Assert.Equal("127.0.0.1", packet!.IpAddress);
+            Assert.Equal(Status, packet.Data);
+
+            Assert.False(second.Open());
+            Assert.Contains("already in use", second.LastErrorMessage);
+        }
+        finally
+        {
+            await connector.CloseAsync();
+        }
+    }
+
+    [Fact]
+    public async Task LocalFanoutStartsTheBrokerAndRelaysDatagrams()
+    {
+        var udpPort = FreePort();
+        var connector = new LocalFanoutConnector(udpPort, FreePort(), Path.Combine(AppContext.BaseDirectory, "Daq.Broker", "Daq.Broker"));
+        try
+        {
+            Assert.True(await connector.OpenAsync(), connector.LastErrorMessage);
+            SendFromLoopback(Status, udpPort);
+
+            var packet = WaitForPacket(connector);
+            Assert.NotNull(packet);
+            Assert.Equal("127.0.0.1", packet!.IpAddress);
+            Assert.Equal(Status, packet.Data);
+        }
+        finally
+        {
+            await connector.CloseAsync();
+        }
+    }
+
+    [Fact]
+    public async Task LocalFanoutRefusesAPeerWithAnotherHandshake()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var peer = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            var handshake = BrokerProtocol.EncodeHandshake();
+            handshake[4] = 2;
+            await client.GetStream().WriteAsync(handshake);
+            await Task.Delay(500);
+        });
+        var connector = new LocalFanoutConnector(FreePort(), ((IPEndPoint)listener.LocalEndpoint).Port, "/nonexistent/Daq.Broker");
+        try
+        {
+            Assert.False(await connector.OpenAsync());
+            Assert.True(connector.VersionMismatch);
+            Assert.Contains("version mismatch", connector.LastErrorMessage);
+            await peer;
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    }
+
+    [Fact]
+    public async Task NetworkControllerStartsReceivesSendsAndStops()
+    {
+        using var unit = new UdpClient(new IPEndPoint(IPAddress.Loopback, 21234));
+        var controller = new NetworkController();
+        var raised = new TaskCompletionSource<NetworkPacket>();
+        controller.PacketReceived += (_, p) => raised.TrySetResult(p);
+        try
+        {
+            Assert.True(await controller.StartUdpAsync(BrokerProtocol.UdpListenPort), controller.LastErrorMessage);
+            Assert.Equal(ConnectionType.Udp, controller.CurrentConnectionType);
+
+            SendFromLoopback(Status, BrokerProtocol.UdpListenPort);
+            var packet = await raised.Task.WaitAsync(TimeSpan.FromSeconds(3));
+            Assert.Equal(Status, packet.Data);
+            Assert.Equal(IPAddress.Loopback, packet.RemoteEndPoint!.Address);
+            Assert.True(controller.TryReceive(out var queued));
+            Assert.Same(packet, queued);
+
+            Assert.True(controller.Send(new byte[] { 0x49, 0x07 }, 7, "127.0.0.1"));
+            Assert.False(controller.Send(new byte[] { 0x49, 0x07 }, 7, " "));
+            var sent = await unit.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(3));
+            Assert.Equal(new byte[] { 0x49, 0x07 }, sent.Buffer);
+        }
+        finally
+        {
+            await controller.StopAsync();
+        }
+
+        Assert.False(controller.IsRunning);
+        Assert.Equal(ConnectionType.None, controller.CurrentConnectionType);
+    }
+}
+
+public class DeclarationOrderer : ITestCaseOrderer
+{
+    public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase =>
+        testCases.OrderBy(testCase => testCase.TestMethod.Method.ToRuntimeMethod().MetadataToken);
+}
