@@ -59,9 +59,13 @@ public static class Program
             var stream = client.GetStream();
             try
             {
-                // The handshake goes out before the client is listed, so it always precedes the
-                // first frame.
-                await stream.WriteAsync(BrokerProtocol.EncodeHandshake());
+                // Written and listed under one lock, so the handshake precedes the first frame
+                // and every datagram after it reaches the client.
+                lock (Clients)
+                {
+                    stream.Write(BrokerProtocol.EncodeHandshake());
+                    Clients.Add(stream);
+                }
             }
             catch (Exception)
             {
@@ -69,10 +73,6 @@ public static class Program
                 continue;
             }
 
-            lock (Clients)
-            {
-                Clients.Add(stream);
-            }
             Console.WriteLine($"Client connected from {client.Client.RemoteEndPoint}.");
         }
     }
