@@ -543,12 +543,12 @@ namespace Daq.Library.Services
             }
 
             // A time instead of a year means the entry is recent, so the current UTC year is
-            // assumed; an entry from late last year viewed early this year will therefore land in
-            // the future.
+            // assumed, or the year before when that would put the entry more than a day ahead of
+            // now: a late-December entry listed in early January belongs to last year.
             if (yearOrTime.IndexOf(':') >= 0)
             {
-                var currentYear = DateTime.UtcNow.Year;
-                var timeStamp = $"{month} {day} {currentYear} {yearOrTime}";
+                var now = DateTime.UtcNow;
+                var timeStamp = $"{month} {day} {now.Year} {yearOrTime}";
                 if (DateTime.TryParseExact(
                         timeStamp,
                         new[] { "MMM d yyyy HH:mm", "MMM dd yyyy HH:mm" },
@@ -556,6 +556,11 @@ namespace Daq.Library.Services
                         DateTimeStyles.None,
                         out var parsedWithCurrentYear))
                 {
+                    if (parsedWithCurrentYear > now.AddDays(1))
+                    {
+                        parsedWithCurrentYear = parsedWithCurrentYear.AddYears(-1);
+                    }
+
                     return DateTime.SpecifyKind(parsedWithCurrentYear, DateTimeKind.Utc);
                 }
 

@@ -7,7 +7,7 @@ namespace Daq.Library.Tests;
 
 public class CommunicationTests
 {
-    private static byte[] Frame(uint deviceNumber, params byte[] body)
+    internal static byte[] Frame(uint deviceNumber, params byte[] body)
     {
         var checksum = (byte)(-body.Sum(b => b) & 255);
         var bodyWithChecksum = body.Append(checksum).ToArray();
