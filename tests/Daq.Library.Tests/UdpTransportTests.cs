@@ -37,7 +37,7 @@ public class UdpTransportTests
         sender.Send(data, data.Length, new IPEndPoint(IPAddress.Loopback, port));
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
