@@ -1,13 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Daq.Library.Communication;
 using Daq.Library.Network;
+using SharpPcap;
 using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
@@ -149,6 +152,45 @@ public class UdpTransportTests
 
         Assert.False(controller.IsRunning);
         Assert.Equal(ConnectionType.None, controller.CurrentConnectionType);
+    }
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int unshare(int flags);
+
+    // Capture needs root and libpcap0.8. It runs on a thread of its own inside a network
+    // namespace of its own, whose one interface is its loopback, so no real interface is touched.
+    [Fact]
+    public void WpcapConnectorCapturesDatagramsInItsOwnNetworkNamespace()
+    {
+        try
+        {
+            Task.Factory.StartNew(() =>
+            {
+                const int NewNetworkNamespace = 0x40000000;
+                Assert.Equal(0, unshare(NewNetworkNamespace));
+                Process.Start("ip", "link set lo up")!.WaitForExit();
+                CaptureDeviceList.Instance.Refresh();
+                var capture = new WpcapConnector();
+                try
+                {
+                    Assert.True(capture.Open());
+                    SendFromLoopback(Status, BrokerProtocol.UdpListenPort);
+
+                    var packet = WaitForPacket(capture);
+                    Assert.NotNull(packet);
+                    Assert.Equal("127.0.0.1", packet!.IpAddress);
+                    Assert.Equal(Status, packet.Data);
+                }
+                finally
+                {
+                    capture.Close();
+                }
+            }, TaskCreationOptions.LongRunning).GetAwaiter().GetResult();
+        }
+        finally
+        {
+            CaptureDeviceList.Instance.Refresh();
+        }
     }
 }
 
