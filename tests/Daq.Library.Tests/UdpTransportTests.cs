@@ -24,20 +24,24 @@ public class UdpTransportTests
 {
     private static readonly byte[] Status = { 0xC9, 0x05, 0x01 };
 
-    private static DaqPacket? WaitForPacket(BaseConnector connector)
+    private static void SendFromLoopback(byte[] data, int port)
     {
+        using var sender = new UdpClient();
+        sender.Send(data, data.Length, new IPEndPoint(IPAddress.Loopback, port));
+    }
+
+    private static void AssertReceivesFromLoopback(BaseConnector connector, int port)
+    {
+        SendFromLoopback(Status, port);
         for (var i = 0; i < 300 && connector.DataAvailable() == 0; i++)
         {
             Thread.Sleep(10);
         }
 
-        return connector.Receive();
-    }
-
-    private static void SendFromLoopback(byte[] data, int port)
-    {
-        using var sender = new UdpClient();
-        sender.Send(data, data.Length, new IPEndPoint(IPAddress.Loopback, port));
+        var packet = connector.Receive();
+        Assert.NotNull(packet);
+        Assert.Equal("127.0.0.1", packet!.IpAddress);
+        Assert.Equal(Status, packet.Data);
     }
 
     internal static int FreePort()
@@ -57,12 +61,7 @@ public class UdpTransportTests
         try
         {
             Assert.True(connector.Open());
-            SendFromLoopback(Status, BrokerProtocol.UdpListenPort);
-
-            var packet = WaitForPacket(connector);
-            Assert.NotNull(packet);
-            Assert.Equal("127.0.0.1", packet!.IpAddress);
-            Assert.Equal(Status, packet.Data);
+            AssertReceivesFromLoopback(connector, BrokerProtocol.UdpListenPort);
 
             Assert.False(second.Open());
             Assert.Contains("already in use", second.LastErrorMessage);
@@ -81,12 +80,7 @@ public class UdpTransportTests
         try
         {
             Assert.True(await connector.OpenAsync(), connector.LastErrorMessage);
-            SendFromLoopback(Status, udpPort);
-
-            var packet = WaitForPacket(connector);
-            Assert.NotNull(packet);
-            Assert.Equal("127.0.0.1", packet!.IpAddress);
-            Assert.Equal(Status, packet.Data);
+            AssertReceivesFromLoopback(connector, udpPort);
         }
         finally
         {
@@ -174,12 +168,7 @@ public class UdpTransportTests
                 try
                 {
                     Assert.True(capture.Open());
-                    SendFromLoopback(Status, BrokerProtocol.UdpListenPort);
-
-                    var packet = WaitForPacket(capture);
-                    Assert.NotNull(packet);
-                    Assert.Equal("127.0.0.1", packet!.IpAddress);
-                    Assert.Equal(Status, packet.Data);
+                    AssertReceivesFromLoopback(capture, BrokerProtocol.UdpListenPort);
                 }
                 finally
                 {
