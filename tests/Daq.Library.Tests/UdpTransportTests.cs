@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
@@ -12,14 +10,9 @@ using Daq.Library.Communication;
 using Daq.Library.Network;
 using SharpPcap;
 using Xunit;
-using Xunit.Abstractions;
-using Xunit.Sdk;
 
 namespace Daq.Library.Tests;
 
-// Runs its tests in the order they are written: UDP 21235 must still be free for UdpConnector
-// before StartUdpAsync may leave a broker holding it.
-[TestCaseOrderer("Daq.Library.Tests.DeclarationOrderer", "Daq.Library.Tests")]
 public class UdpTransportTests
 {
     private static readonly byte[] Status = { 0xC9, 0x05, 0x01 };
@@ -42,6 +35,24 @@ public class UdpTransportTests
         Assert.NotNull(packet);
         Assert.Equal("127.0.0.1", packet!.IpAddress);
         Assert.Equal(Status, packet.Data);
+    }
+
+    private static readonly string TestBrokerPath = Path.Combine(AppContext.BaseDirectory, "Daq.Broker", "Daq.Broker");
+
+    // Ends the Daq.Broker processes started from this test output's own copy, and no other.
+    private static void EndTestBrokers()
+    {
+        foreach (var process in Process.GetProcessesByName("Daq.Broker"))
+        {
+            using (process)
+            {
+                if (process.MainModule?.FileName == TestBrokerPath)
+                {
+                    process.Kill();
+                    process.WaitForExit();
+                }
+            }
+        }
     }
 
     internal static int FreePort()
@@ -76,7 +87,7 @@ public class UdpTransportTests
     public async Task LocalFanoutStartsTheBrokerAndRelaysDatagrams()
     {
         var udpPort = FreePort();
-        var connector = new LocalFanoutConnector(udpPort, FreePort(), Path.Combine(AppContext.BaseDirectory, "Daq.Broker", "Daq.Broker"));
+        var connector = new LocalFanoutConnector(udpPort, FreePort(), TestBrokerPath);
         try
         {
             Assert.True(await connector.OpenAsync(), connector.LastErrorMessage);
@@ -85,6 +96,7 @@ public class UdpTransportTests
         finally
         {
             await connector.CloseAsync();
+            EndTestBrokers();
         }
     }
 
@@ -142,6 +154,7 @@ public class UdpTransportTests
         finally
         {
             await controller.StopAsync();
+            EndTestBrokers();
         }
 
         Assert.False(controller.IsRunning);
@@ -181,10 +194,4 @@ public class UdpTransportTests
             CaptureDeviceList.Instance.Refresh();
         }
     }
-}
-
-public class DeclarationOrderer : ITestCaseOrderer
-{
-    public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase =>
-        testCases.OrderBy(testCase => testCase.TestMethod.Method.ToRuntimeMethod().MetadataToken);
 }
