@@ -27,7 +27,7 @@ namespace Daq.Library.Communication
 
         public LocalFanoutConnector() : this(21235, 21236, null) { }
 
-        // Overridable broker ports and executable path for integration tests, which run concurrently with real acquisition on the default broker port.
+        // Overridable broker ports and executable path, for the receive port NetworkController is given and for integration tests, which run concurrently with real acquisition on the default broker port.
         internal LocalFanoutConnector(int brokerUdpPort, int brokerTcpPort, string brokerExecutablePathOverride)
         {
             _brokerUdpPort = brokerUdpPort;
@@ -212,6 +212,12 @@ namespace Daq.Library.Communication
                 client?.Close();
                 cancellationToken.ThrowIfCancellationRequested();
                 return false;
+            }
+            catch (OperationCanceledException)
+            {
+                // Cancelled after the connect, for example during the handshake read.
+                client?.Close();
+                throw;
             }
         }
 

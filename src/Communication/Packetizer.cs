@@ -29,8 +29,8 @@ public class Packetizer
 
     public DaqPacket? Parse(byte value)
     {
-        // Each byte is stored before the header checks, so a bad start byte is discarded by Reset
-        // and never resyncs onto later bytes.
+        // Each byte is stored before the header checks, so a bad start byte is discarded by Reset;
+        // a start byte in place of the second byte begins the frame again.
         _buffer[_byteCount] = value;
         _byteCount++;
         switch (_byteCount)
@@ -45,6 +45,11 @@ public class Packetizer
                 if (_buffer[1] != 50)
                 {
                     Reset();
+                    if (value == 68)
+                    {
+                        _buffer[0] = value;
+                        _byteCount = 1;
+                    }
                 }
                 break;
             case 3:
@@ -75,8 +80,9 @@ public class Packetizer
                 }
                 break;
             default:
-                // Fills of the whole buffer are dropped, which keeps the next write in bounds.
-                if (_byteCount == _buffer.Length)
+                // Fills of the whole buffer are dropped, which keeps the next write in bounds, unless
+                // they complete the frame.
+                if (_byteCount == _buffer.Length && _byteCount < _dataLength + 8)
                 {
                     Reset();
                 }

@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
@@ -14,8 +15,19 @@ namespace Daq.Library.Communication
         /// can receive here at a time.
         /// </summary>
         private const int UDPReceivePort = 21235;
+        private readonly int _receivePort;
+        private readonly string? _listenAddress;
         private UdpClient ReceiveUdpClient;
-        public UdpConnector() : base() { }
+        public UdpConnector() : this(UDPReceivePort, null) { }
+
+        /// <summary>
+        /// A null listen address receives on every local address.
+        /// </summary>
+        public UdpConnector(int receivePort, string? listenAddress) : base()
+        {
+            _receivePort = receivePort;
+            _listenAddress = listenAddress;
+        }
 
         public override bool Open()
         {
@@ -23,7 +35,7 @@ namespace Daq.Library.Communication
             {
                 // The receive socket is bound before base.Open, so a port conflict fails the open
                 // before any loops start.
-                ReceiveUdpClient = new UdpClient(UDPReceivePort);
+                ReceiveUdpClient = new UdpClient(new IPEndPoint(_listenAddress == null ? IPAddress.Any : IPAddress.Parse(_listenAddress), _receivePort));
                 ReceiveUdpClient.EnableBroadcast = true;
                 LastErrorMessage = null;
                 MessageLog.AddMessage(DateTime.UtcNow, LogMessageType.Normal, "UDP socket ready");
@@ -32,8 +44,8 @@ namespace Daq.Library.Communication
             catch (SocketException ex)
             {
                 LastErrorMessage = ex.SocketErrorCode == SocketError.AddressAlreadyInUse
-                    ? string.Format("Cannot open UDP socket on port {0} because it is already in use by another application.", UDPReceivePort)
-                    : string.Format("Cannot open UDP socket on port {0}: {1}", UDPReceivePort, ex.Message);
+                    ? string.Format("Cannot open UDP socket on port {0} because it is already in use by another application.", _receivePort)
+                    : string.Format("Cannot open UDP socket on port {0}: {1}", _receivePort, ex.Message);
                 MessageLog.AddMessage(DateTime.UtcNow, LogMessageType.Error, LastErrorMessage);
                 ReceiveUdpClient?.Close();
                 ReceiveUdpClient = null;
@@ -43,7 +55,7 @@ namespace Daq.Library.Communication
             }
             catch (Exception ex)
             {
-                LastErrorMessage = string.Format("Cannot open UDP socket on port {0}: {1}", UDPReceivePort, ex.Message);
+                LastErrorMessage = string.Format("Cannot open UDP socket on port {0}: {1}", _receivePort, ex.Message);
                 MessageLog.AddMessage(DateTime.UtcNow, LogMessageType.Error, LastErrorMessage);
                 ReceiveUdpClient?.Close();
                 ReceiveUdpClient = null;

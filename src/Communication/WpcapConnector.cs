@@ -9,23 +9,34 @@ namespace Daq.Library.Communication
 {
     /// <summary>
     /// Mimics the original wpcap receive path while preserving TELTAVAN's queue-driven receive model.
-    /// Incoming UDP packets are captured on device port 21235 and enqueued for the base connector.
+    /// Incoming UDP packets are captured on device port 21235, or the port given, and enqueued for the base connector.
     /// </summary>
     public class WpcapConnector : UdpBaseConnector
     {
         /// <summary>
-        /// Capture filter and the arrival handler both match this destination port, so changing it
-        /// changes what reaches the receive queue.
+        /// The default destination port. Capture filter and the arrival handler both match the port
+        /// in use, so changing it changes what reaches the receive queue.
         /// </summary>
         private const int UDPReceivePort = 21235;
+        private readonly int _receivePort;
+        private readonly string? _listenAddress;
 
         /// <summary>
         /// True when Open() fell back to the plain UDP path because packet capture is not permitted.
         /// </summary>
         public bool PermissionDenied { get; private set; }
 
-        public WpcapConnector()
+        public WpcapConnector() : this(UDPReceivePort, null)
         {
+        }
+
+        /// <summary>
+        /// A null listen address captures datagrams to every address.
+        /// </summary>
+        public WpcapConnector(int receivePort, string? listenAddress)
+        {
+            _receivePort = receivePort;
+            _listenAddress = listenAddress;
         }
 
         /// <summary>
@@ -69,7 +80,7 @@ namespace Daq.Library.Communication
                     device.Open(DeviceModes.None, 10);
                     // The filter is set after Open, since a device must be open before a filter
                     // can be applied.
-                    device.Filter = $"udp dst port {UDPReceivePort}";
+                    device.Filter = _listenAddress == null ? $"udp dst port {_receivePort}" : $"udp dst port {_receivePort} and dst host {_listenAddress}";
                     device.StartCapture();
                     openedDevices++;
                 }
@@ -138,7 +149,7 @@ namespace Daq.Library.Communication
             var udpPacket = packet.Extract<PacketDotNet.UdpPacket>();
 
             // The port is checked again because the filter may not be applied on every device.
-            if (udpPacket != null && udpPacket.DestinationPort == UDPReceivePort)
+            if (udpPacket != null && udpPacket.DestinationPort == _receivePort)
             {
                 // Preserve AcQ's wpcap receive shape: keep UDP payload bytes and DAQ number 0 here.
                 var daqPacket = new DaqPacket();

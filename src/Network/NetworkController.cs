@@ -49,7 +49,7 @@ namespace Daq.Library.Network
         {
             LastErrorMessage = null;
 
-            var connectorChain = BuildUdpConnectorChain();
+            var connectorChain = BuildUdpConnectorChain(port, listenAddress);
             foreach (var (name, factory) in connectorChain)
             {
                 var connector = factory();
@@ -89,12 +89,12 @@ namespace Daq.Library.Network
         /// Order matters: the loop above relies on capture first, broker second and plain socket
         /// last.
         /// </summary>
-        internal static (string Name, Func<BaseConnector> Factory)[] BuildUdpConnectorChain() =>
+        internal static (string Name, Func<BaseConnector> Factory)[] BuildUdpConnectorChain(int port, string? listenAddress) =>
             new (string, Func<BaseConnector>)[]
             {
-                ("Wpcap", () => new WpcapConnector()),
-                ("LocalFanout", () => new LocalFanoutConnector()),
-                ("Udp", () => new UdpConnector())
+                ("Wpcap", () => new WpcapConnector(port, listenAddress)),
+                ("LocalFanout", () => new LocalFanoutConnector(port, BrokerProtocol.BrokerTcpPort, null)),
+                ("Udp", () => new UdpConnector(port, listenAddress))
             };
 
         public Task<bool> StartRabbitMqAsync(RabbitMqConnectionOptions options, ISecureConnectJwtProvider? jwtProvider = null)
@@ -251,8 +251,11 @@ namespace Daq.Library.Network
         {
             try
             {
-                // Stop blocks on the old connector's close even though this method is async.
+                // Stop blocks on the old connector's close even though this method is async. The old
+                // receive thread is waited for, so it cannot read from the new connector.
                 Stop();
+                if (_receiveThread != null && _receiveThread != Thread.CurrentThread)
+                    _receiveThread.Join();
                 LastErrorMessage = null;
                 _connector = connector;
 
@@ -323,13 +326,16 @@ namespace Daq.Library.Network
         /// </summary>
         private void ReceiveLoop()
         {
-            while (_isRunning && _connector != null && _connector.IsOpen())
+            // The connector is read once per pass, so a Stop on another thread cannot null it
+            // between the checks.
+            BaseConnector? connector;
+            while (_isRunning && (connector = _connector) != null && connector.IsOpen())
             {
                 try
                 {
-                    if (_connector.DataAvailable() > 0)
+                    if (connector.DataAvailable() > 0)
                     {
-                        var receivedPacket = _connector.Receive();
+                        var receivedPacket = connector.Receive();
                         if (receivedPacket != null)
                         {
                             var networkPacket = ToNetworkPacket(receivedPacket);

@@ -299,9 +299,9 @@ public sealed class SecureConnectRecordTransferClient : IRecordTransferClient
         }
 
         // Paths already under the base are kept as they are, so "/data/x" with base "/data" is not
-        // doubled to "/data/data/x". The match ignores case.
-        if (string.Equals(normalizedInputPath, _basePath, StringComparison.OrdinalIgnoreCase) ||
-            normalizedInputPath.StartsWith(_basePath + "/", StringComparison.OrdinalIgnoreCase))
+        // doubled to "/data/data/x". The match is case-sensitive, as the server's paths may be.
+        if (string.Equals(normalizedInputPath, _basePath, StringComparison.Ordinal) ||
+            normalizedInputPath.StartsWith(_basePath + "/", StringComparison.Ordinal))
         {
             return normalizedInputPath;
         }

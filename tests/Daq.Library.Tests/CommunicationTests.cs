@@ -15,7 +15,7 @@ public class CommunicationTests
         {
             (byte)'D', (byte)'2',
             (byte)(deviceNumber >> 24), (byte)(deviceNumber >> 16), (byte)(deviceNumber >> 8), (byte)deviceNumber,
-            0, (byte)bodyWithChecksum.Length
+            (byte)(bodyWithChecksum.Length >> 8), (byte)bodyWithChecksum.Length
         }.Concat(bodyWithChecksum).ToArray();
     }
 
@@ -40,6 +40,7 @@ public class CommunicationTests
         Assert.NotNull(packet);
         Assert.Equal(0x01020304u, packet!.DaqNum);
         Assert.Equal(new byte[] { 0xC9, 0x05, 0x32 }, packet.Data);
+        Assert.Equal(1492, ParseAll(packetizer, Frame(7, new byte[1491]))?.Data.Length);
 
         var built = packetizer.MakePacket(new DaqPacket { DaqNum = 258, Data = new byte[] { 0x49, 0x02 } });
         Assert.Equal(new byte[] { (byte)'D', (byte)'1', 0, 0, 1, 2, 0, 2, 0x49, 0x02 }, built);

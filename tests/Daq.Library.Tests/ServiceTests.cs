@@ -63,6 +63,9 @@ public class ServiceTests
             Assert.Equal(3, entries[1].Size);
 
             Assert.Equal(new byte[] { 1, 2, 3 }, await client.DownloadFileAsync("run1.dat"));
+            Directory.CreateDirectory(Path.Combine(root, "records", "Records"));
+            File.WriteAllBytes(Path.Combine(root, "records", "Records", "run2.dat"), new byte[] { 4 });
+            Assert.Equal(new byte[] { 4 }, await client.DownloadFileAsync("/Records/run2.dat"));
             Assert.True(await client.DeleteFileAsync("/records/run1.dat"));
             Assert.False(File.Exists(Path.Combine(root, "records", "run1.dat")));
             Assert.False(await client.DeleteFileAsync("run1.dat"));

@@ -134,12 +134,13 @@ public class UdpTransportTests
         var controller = new NetworkController();
         var raised = new TaskCompletionSource<NetworkPacket>();
         controller.PacketReceived += (_, p) => raised.TrySetResult(p);
+        var port = FreePort();
         try
         {
-            Assert.True(await controller.StartUdpAsync(BrokerProtocol.UdpListenPort), controller.LastErrorMessage);
+            Assert.True(await controller.StartUdpAsync(port, "127.0.0.1"), controller.LastErrorMessage);
             Assert.Equal(ConnectionType.Udp, controller.CurrentConnectionType);
 
-            SendFromLoopback(Status, BrokerProtocol.UdpListenPort);
+            SendFromLoopback(Status, port);
             var packet = await raised.Task.WaitAsync(TimeSpan.FromSeconds(3));
             Assert.Equal(Status, packet.Data);
             Assert.Equal(IPAddress.Loopback, packet.RemoteEndPoint!.Address);
@@ -177,11 +178,12 @@ public class UdpTransportTests
                 Assert.Equal(0, unshare(NewNetworkNamespace));
                 Process.Start("ip", "link set lo up")!.WaitForExit();
                 CaptureDeviceList.Instance.Refresh();
-                var capture = new WpcapConnector();
+                var port = FreePort();
+                var capture = new WpcapConnector(port, "127.0.0.1");
                 try
                 {
                     Assert.True(capture.Open());
-                    AssertReceivesFromLoopback(capture, BrokerProtocol.UdpListenPort);
+                    AssertReceivesFromLoopback(capture, port);
                 }
                 finally
                 {
