@@ -25,7 +25,7 @@ namespace Daq.Library.Communication
         private TcpClient _tcpClient;
         private NetworkStream _stream;
 
-        public LocalFanoutConnector() : this(21235, 21236, null) { }
+        public LocalFanoutConnector() : this(BrokerProtocol.UdpListenPort, BrokerProtocol.BrokerTcpPort, null) { }
 
         // Overridable broker ports and executable path, for the receive port NetworkController is given and for integration tests, which run concurrently with real acquisition on the default broker port.
         internal LocalFanoutConnector(int brokerUdpPort, int brokerTcpPort, string brokerExecutablePathOverride)
@@ -63,7 +63,7 @@ namespace Daq.Library.Communication
         {
             // One buffer serves every frame header; each frame's payload gets its own array
             // because the queued packet keeps it.
-            var header = new byte[6];
+            var header = new byte[BrokerProtocol.FrameHeaderLength];
             while (!cancellationToken.IsCancellationRequested)
             {
                 // A null stream means no broker connection; reconnecting happens inside the loop
@@ -174,7 +174,7 @@ namespace Daq.Library.Communication
                 var stream = client.GetStream();
 
                 // Handshake before the connection is exposed to the receive loop, so a version check failure never leaks a half-baked connection.
-                var handshake = new byte[5];
+                var handshake = new byte[BrokerProtocol.HandshakeLength];
                 // The broker sends a 5-byte handshake first; the connection is used only if that
                 // handshake validates.
                 await ReadExactAsync(stream, handshake, cancellationToken).ConfigureAwait(false);
