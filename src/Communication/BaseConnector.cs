@@ -12,16 +12,16 @@ namespace Daq.Library.Communication;
 public abstract class BaseConnector
 {
     private bool isOpen;
-    private readonly ConcurrentQueue<Communication.DaqPacket> receiveQueue;
-    private readonly ConcurrentQueue<Communication.DaqPacket> sendQueue;
+    private readonly ConcurrentQueue<DaqPacket> receiveQueue;
+    private readonly ConcurrentQueue<DaqPacket> sendQueue;
     private CancellationTokenSource? connectorCancellation;
     private Task? receiveTask;
     private Task? sendTask;
     public BaseConnector()
     {
         isOpen = false;
-        receiveQueue = new ConcurrentQueue<Communication.DaqPacket>();
-        sendQueue = new ConcurrentQueue<Communication.DaqPacket>();
+        receiveQueue = new ConcurrentQueue<DaqPacket>();
+        sendQueue = new ConcurrentQueue<DaqPacket>();
     }
 
     /// <summary>
@@ -100,7 +100,7 @@ public abstract class BaseConnector
     /// <summary>
     /// Enqueue a packet for transmission.
     /// </summary>
-    public virtual void Send(Communication.DaqPacket packet)
+    public virtual void Send(DaqPacket packet)
     {
         sendQueue.Enqueue(packet);
     }
@@ -108,7 +108,7 @@ public abstract class BaseConnector
     /// <summary>
     /// Receive the next available inbound packet.
     /// </summary>
-    public virtual Communication.DaqPacket? Receive()
+    public virtual DaqPacket? Receive()
     {
         if (GetFromReceiveQueue(out var packet) > 0)
         {
@@ -189,7 +189,7 @@ public abstract class BaseConnector
     /// <summary>
     /// Add inbound packets to the queue for consumer draining.
     /// </summary>
-    protected void AddToReceiveQueue(Communication.DaqPacket packet)
+    protected void AddToReceiveQueue(DaqPacket packet)
     {
         receiveQueue.Enqueue(packet);
     }
@@ -200,7 +200,7 @@ public abstract class BaseConnector
     /// <returns>
     /// Length of packet when one was available, otherwise 0.
     /// </returns>
-    protected int GetFromReceiveQueue(out Communication.DaqPacket packet)
+    protected int GetFromReceiveQueue(out DaqPacket packet)
     {
         if (receiveQueue.TryDequeue(out var queuedPacket) && queuedPacket != null)
         {
@@ -217,7 +217,7 @@ public abstract class BaseConnector
     /// <summary>
     /// Add an outbound packet to the send queue.
     /// </summary>
-    protected void AddToSendQueue(Communication.DaqPacket packet)
+    protected void AddToSendQueue(DaqPacket packet)
     {
         sendQueue.Enqueue(packet);
     }
@@ -228,7 +228,7 @@ public abstract class BaseConnector
     /// <returns>
     /// Length of packet when one was available, otherwise 0.
     /// </returns>
-    protected int GetFromSendQueue(out Communication.DaqPacket packet)
+    protected int GetFromSendQueue(out DaqPacket packet)
     {
         if (sendQueue.TryDequeue(out var queuedPacket) && queuedPacket != null)
         {

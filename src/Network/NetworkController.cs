@@ -3,6 +3,7 @@ using Daq.Library.Models;
 using Daq.Library.Services;
 using Seismic.Core;
 using System;
+using System.Collections.Concurrent;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
@@ -395,15 +396,15 @@ namespace Daq.Library.Network
     /// </summary>
     public class PacketQueue
     {
-        private readonly System.Collections.Concurrent.ConcurrentQueue<NetworkPacket> _queue;
+        private readonly ConcurrentQueue<NetworkPacket> _queue;
         private readonly int _maxPackets;
         private readonly int _maxPacketSize;
         private long _totalMemoryUsed;
         private int _packetCount;
         private readonly long _memoryLimit;
 
-        public int Count => System.Threading.Volatile.Read(ref _packetCount);
-        public long MemoryUsed => System.Threading.Interlocked.Read(ref _totalMemoryUsed);
+        public int Count => Volatile.Read(ref _packetCount);
+        public long MemoryUsed => Interlocked.Read(ref _totalMemoryUsed);
         public bool IsMemoryError => MemoryUsed > _memoryLimit;
 
         public PacketQueue(int maxPackets = 10000, int maxPacketSize = 1500, long memoryLimitBytes = 1000000000)
@@ -411,26 +412,26 @@ namespace Daq.Library.Network
             _maxPackets = maxPackets;
             _maxPacketSize = maxPacketSize;
             _memoryLimit = memoryLimitBytes;
-            _queue = new System.Collections.Concurrent.ConcurrentQueue<NetworkPacket>();
+            _queue = new ConcurrentQueue<NetworkPacket>();
         }
 
         public bool TryEnqueue(NetworkPacket packet)
         {
             // Incrementing first and undoing on overflow reserves the slot atomically; checking
             // Count and then adding would let two writers both pass the limit.
-            if (System.Threading.Interlocked.Increment(ref _packetCount) > _maxPackets)
+            if (Interlocked.Increment(ref _packetCount) > _maxPackets)
             {
-                System.Threading.Interlocked.Decrement(ref _packetCount);
+                Interlocked.Decrement(ref _packetCount);
                 return false;
             }
 
             var len = packet.Data.Length;
             // The slot is already reserved here, so a byte-limit failure must release both the
             // bytes and the slot.
-            if (System.Threading.Interlocked.Add(ref _totalMemoryUsed, len) > _memoryLimit)
+            if (Interlocked.Add(ref _totalMemoryUsed, len) > _memoryLimit)
             {
-                System.Threading.Interlocked.Add(ref _totalMemoryUsed, -len);
-                System.Threading.Interlocked.Decrement(ref _packetCount);
+                Interlocked.Add(ref _totalMemoryUsed, -len);
+                Interlocked.Decrement(ref _packetCount);
                 return false;
             }
 
@@ -443,8 +444,8 @@ namespace Daq.Library.Network
             if (_queue.TryDequeue(out packet))
             {
                 // Uses Data.Length, not Length, to match what TryEnqueue added to the byte total.
-                System.Threading.Interlocked.Add(ref _totalMemoryUsed, -packet.Data.Length);
-                System.Threading.Interlocked.Decrement(ref _packetCount);
+                Interlocked.Add(ref _totalMemoryUsed, -packet.Data.Length);
+                Interlocked.Decrement(ref _packetCount);
                 return true;
             }
             packet = null;
@@ -456,8 +457,8 @@ namespace Daq.Library.Network
             // Items enqueued between the drain and the resets can leave the counters below the
             // number of queued items.
             while (_queue.TryDequeue(out _)) { }
-            System.Threading.Interlocked.Exchange(ref _totalMemoryUsed, 0);
-            System.Threading.Interlocked.Exchange(ref _packetCount, 0);
+            Interlocked.Exchange(ref _totalMemoryUsed, 0);
+            Interlocked.Exchange(ref _packetCount, 0);
         }
 
         public NetworkPacket CreatePacket(int size)
