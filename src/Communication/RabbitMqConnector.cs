@@ -132,7 +132,6 @@ namespace Daq.Library.Communication
             // reconnecting during close.
             base.Close();
             await DisconnectFromRabbitMQAsync().ConfigureAwait(false);
-            return;
         }
 
         private SecureConnect.Configuration.RabbitMQConfig CreateRabbitMqConfig()

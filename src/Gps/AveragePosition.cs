@@ -63,7 +63,7 @@ namespace Daq.Library.Gps
             // the naive 0.
             if (maxLon - minLon > 180.0)
             {
-                var avgLon = _longitudes.Select(lon => lon < 0 ? lon + 360 : lon).ToList().Average();
+                var avgLon = _longitudes.Select(lon => lon < 0 ? lon + 360 : lon).Average();
                 if (avgLon > 180) avgLon -= 360;
                 return avgLon;
             }

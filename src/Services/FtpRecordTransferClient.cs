@@ -469,8 +469,7 @@ namespace Daq.Library.Services
                         size = parsedSize;
                     }
 
-                    DateTime? lastModifiedUtc = null;
-                    lastModifiedUtc = ParseUnixListTimestampUtc(unixTokens[5], unixTokens[6], unixTokens[7]);
+                    DateTime? lastModifiedUtc = ParseUnixListTimestampUtc(unixTokens[5], unixTokens[6], unixTokens[7]);
 
                     return new RecordTransferEntry
                     {
